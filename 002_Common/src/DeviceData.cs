@@ -1,4 +1,5 @@
 using System;
+using Version = Common.Models.Version;
 
 namespace Common
 {
@@ -25,6 +26,13 @@ namespace Common
 	}
 
 	public class VoicePrompt
+	{
+		public int DeviceID { get; set; }
+		public string DisplayName { get; set; }
+		public string StoragePath { get; set; }
+	}
+
+	public class Preset
 	{
 		public int DeviceID { get; set; }
 		public string DisplayName { get; set; }

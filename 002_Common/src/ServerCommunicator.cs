@@ -15,7 +15,17 @@ namespace Common
     {
         #region Constants
 
-        private const string ServerAddress = "https://service.example/api/";
+        private const string DefaultServerAddress = "https://service.example/api/";
+        // the environment variable that points the client at another service address
+        public const string ServerAddressVariable = "ELNETOR_SERVER_ADDRESS";
+
+        private static string ServerAddress
+        {
+            get
+            {
+                return Environment.GetEnvironmentVariable(ServerAddressVariable) ?? DefaultServerAddress;
+            }
+        }
 
         // controller actions
         private const string AppInstaller_String = "AppInstaller";
@@ -639,7 +649,7 @@ namespace Common
             }
         }
 
-        public async void PostTrackingDataAsync(DBEnums.TrackingEventID eventID, IDictionary<DBEnums.TrackingDataID, string> details)
+        public async Task PostTrackingDataAsync(DBEnums.TrackingEventID eventID, IDictionary<DBEnums.TrackingDataID, string> details)
         {
             try
             {

@@ -1,16 +1,19 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Runtime.Serialization;
 using Common;
 
 namespace ElneTor.Models
 {
+	[DataContract]
 	public class AppData
 	{
 		public static string FilePath { get { return  Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SelriMex", "Ear Force Audio Hub", "AppData.xml"); } }
 		public static string IconDirectory { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SelriMex", "Ear Force Audio Hub", "Icons");}}
 		public static string LogPath { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SelriMex", "Ear Force Audio Hub", "Log.txt"); } }
 
+		[DataMember]
 		private Dictionary<int, string> iconHashes;
 
 		public AppData()

@@ -1,4 +1,5 @@
 using Common;
+using Common.Models;
 using Common.Wpf;
 using Microsoft.Win32;
 using System;

@@ -5,6 +5,7 @@ using System.Windows.Media;
 using System.Windows.Threading;
 using Common;
 using Common.Wpf;
+using static Common.Models.DBEnums;
 
 namespace ElneTor.ViewModels {
     /// <summary>
@@ -51,7 +52,7 @@ namespace ElneTor.ViewModels {
             // preset headers; 0 is cast to PresetType in that setter.
             this.CurrentPresetType = 0;
             var deviceCreationData = new DeviceCreationData() {
-                Firmware = new Common.Version(),
+                Firmware = new Common.Models.Version(),
                 Identity = new DeviceIdentity()
             };
             // The device must exist before ResetValues, which writes through device.Identity and
@@ -301,7 +302,7 @@ namespace ElneTor.ViewModels {
             }
         }
 
-        public Common.Version FirmwareVersion {
+        public Common.Models.Version FirmwareVersion {
             get {
                 return this.device.FirmwareVersion;
             }

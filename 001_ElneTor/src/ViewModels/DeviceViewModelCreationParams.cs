@@ -1,8 +1,6 @@
 using Common;
 using Common.Wpf;
 using DeviceLib;
-using DeviceLib.Mute;
-using ElneTor.WpfUserControls.Modal;
 using System.Windows;
 
 namespace ElneTor.ViewModels

@@ -1,0 +1,8 @@
+namespace DeviceLib
+{
+	public enum HandleType
+	{
+		Read,
+		Write
+	}
+}
