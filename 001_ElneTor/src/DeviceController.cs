@@ -66,7 +66,7 @@ namespace ElneTor
 
 			this.deviceList = (await this.serverCommunicator.GetDeviceListAsync()).ToList();
 			UsbDeviceFinder.DevicesChanged += (sender, args) => Task.Run(() => RefreshDevice());
-			var start = Task.Run(() => RefreshDevice());
+			_ = Task.Run(() => RefreshDevice());
 		}
 
 		private void RefreshDevice()

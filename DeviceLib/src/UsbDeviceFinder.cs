@@ -30,7 +30,7 @@ namespace DeviceLib
 				return null;
 			}
 
-			// The reports the host writes are the device's output reports, read as its input.
+			// UsbDevice's input reports are the ones written to the device: HidSharp's output reports.
 			return new UsbDevice(hidDevice.ProductID, hidDevice.GetMaxOutputReportLength(), hidDevice.GetMaxInputReportLength(), hidDevice.Open);
 		}
 	}
