@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Controls;
 using Common;
@@ -25,6 +26,9 @@ namespace ElneTor
 		{
 			base.OnStartup(e);
 
+			// ExceptionHandler's static constructor registers the memory log that a crash report carries.
+			RuntimeHelpers.RunClassConstructor(typeof(ExceptionHandler).TypeHandle);
+
 			DispatcherUnhandledException += (sender, args) =>
 			{
 				args.Handled = true;
@@ -39,6 +43,7 @@ namespace ElneTor
 			this.logViewModel = new LogViewModel(Dispatcher);
 			Logger.AddLogHandler(this.logViewModel.FileLogHandler);
 			Logger.AddLogHandler(message => Dispatcher.BeginInvoke((Action)(() => this.logViewModel.LogText += message)));
+			this.serverCommunicator.OnException += (sender, args) => Logger.Error("Service request failed: {0}", args.Exception.ToString());
 
 			this.mainWindow = new MainWindow();
 			this.mainWindow.Show();
@@ -68,7 +73,7 @@ namespace ElneTor
 			}
 			catch (Exception ex)
 			{
-				Logger.Error("Start-up failed: {0}", ex);
+				Logger.Error("Start-up failed: {0}", ex.ToString());
 				this.mainWindow.Screen.Content = new ErrorViewModel(Dispatcher)
 				{
 					TitleText = "Could not start",

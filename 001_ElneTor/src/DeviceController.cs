@@ -34,6 +34,7 @@ namespace ElneTor
 		private List<DeviceIdentity> deviceList = new List<DeviceIdentity>();
 		private DeviceIdentity identity;
 		private UsbDevice device;
+		private VoicePrompt chosenVoicePrompt;
 		private System.Version appVersion;
 
 		public DeviceViewModel ViewModel { get; private set; }
@@ -50,6 +51,16 @@ namespace ElneTor
 				ShowRestoreYesNoCommand = new RelayCommand(param => AskThenRun("Restore the headset's settings?", Restore))
 			};
 			this.ViewModel = new DeviceViewModel(dispatcher, parameters);
+			this.ViewModel.PropertyChanged += (sender, args) =>
+			{
+				// A list that is shown again sets its selection again; only a new choice is written.
+				VoicePrompt chosen = this.ViewModel.SelectedVoicePrompt;
+				if (args.PropertyName == "SelectedVoicePrompt" && chosen != null && chosen != this.chosenVoicePrompt)
+				{
+					this.chosenVoicePrompt = chosen;
+					RunOnDevice(() => WriteChosenVoicePrompt(chosen));
+				}
+			};
 		}
 
 		/// <summary>
@@ -88,7 +99,7 @@ namespace ElneTor
 				}
 				catch (Exception ex)
 				{
-					Logger.Error("Headset connection failed: {0}", ex);
+					Logger.Error("Headset connection failed: {0}", ex.ToString());
 				}
 			}
 		}
@@ -131,7 +142,6 @@ namespace ElneTor
 			details[DBEnums.TrackingDataID.HeadsetFirmwareVersion] = VersionString(this.ViewModel.FirmwareVersion);
 			Post(DBEnums.TrackingEventID.Headset, details);
 
-			byte[] icon = LoadIcon(productID);
 			var gamePresets = this.serverCommunicator.GetPresetListAsync(productID, DBEnums.PresetType.GamePresets).Result;
 			var chatPresets = this.serverCommunicator.GetPresetListAsync(productID, DBEnums.PresetType.ChatPresets).Result;
 			var voicePrompts = this.identity.DeviceCapabilities.HasFlag(DeviceCapability.SupportsCustomVoicePrompts)
@@ -140,11 +150,23 @@ namespace ElneTor
 
 			this.dispatcher.Invoke(() =>
 			{
-				this.ViewModel.PngImageBytes = icon;
 				Fill(this.ViewModel.AvailableGamePresets, gamePresets);
 				Fill(this.ViewModel.AvailableChatPresets, chatPresets);
 				Fill(this.ViewModel.AvailableVoicePrompts, voicePrompts);
+				// No prompt is chosen until the user picks one; index 0 would choose the first when
+				// its tab is shown.
+				this.ViewModel.SelectedAvailableVoicePromptIndex = -1;
 			});
+
+			try
+			{
+				byte[] icon = LoadIcon(productID);
+				this.dispatcher.Invoke(() => this.ViewModel.PngImageBytes = icon);
+			}
+			catch (Exception ex)
+			{
+				Logger.Error("Headset icon could not be read: {0}", ex.ToString());
+			}
 		}
 
 		private void Disconnect()
@@ -156,6 +178,15 @@ namespace ElneTor
 			this.identity = null;
 			this.ViewModel.ResetValues();
 			this.ViewModel.NotifyOfPropertyChange("DeviceFirmwareString");
+			this.ViewModel.RefreshDeviceConnectionString();
+			this.ViewModel.FirmwareNeedsUpdate = false;
+			this.ViewModel.FirmwareStatus = null;
+			this.dispatcher.Invoke(() =>
+			{
+				this.ViewModel.AvailableGamePresets.Clear();
+				this.ViewModel.AvailableChatPresets.Clear();
+				this.ViewModel.AvailableVoicePrompts.Clear();
+			});
 		}
 
 		/// <summary>
@@ -178,11 +209,19 @@ namespace ElneTor
 
 		private void AskThenRun(string question, Action action)
 		{
-			if (this.identity == null || MessageBox.Show(question, "Ear Force Audio Hub", MessageBoxButton.YesNo) != MessageBoxResult.Yes)
+			if (this.identity == null || MessageBox.Show(question, "ElneTor", MessageBoxButton.YesNo) != MessageBoxResult.Yes)
 			{
 				return;
 			}
 
+			RunOnDevice(action);
+		}
+
+		/// <summary>
+		/// Runs device work on a pool thread under the device lock; a failure is logged and shown.
+		/// </summary>
+		private void RunOnDevice(Action action)
+		{
 			Task.Run(() =>
 			{
 				lock (this.deviceLocker)
@@ -193,7 +232,7 @@ namespace ElneTor
 					}
 					catch (Exception ex)
 					{
-						Logger.Error("Headset update failed: {0}", ex);
+						Logger.Error("Headset update failed: {0}", ex.ToString());
 						this.ViewModel.FirmwareStatus = "The update failed";
 					}
 				}
@@ -289,6 +328,13 @@ namespace ElneTor
 		/// </summary>
 		private void Restore()
 		{
+			// Sent to the bootloader, the device table's WriteEEPromCommand (0x04) would erase it.
+			if (!InDeviceMode())
+			{
+				Logger.Info("Restore needs the headset itself, not its bootloader");
+				return;
+			}
+
 			int productID = this.identity.ProductID;
 			var packets = UsbPacketInstances.GetPacketsForDevice(productID);
 			byte[] eeprom = this.serverCommunicator.GetFileAsync(string.Format("{0}.binary", productID), ServerCommunicator.StorageType.EEProm).Result;
@@ -304,15 +350,45 @@ namespace ElneTor
 
 			if (this.identity.DeviceCapabilities.HasFlag(DeviceCapability.SupportsCustomVoicePrompts) && packets.ContainsKey(UsbPacketIdentifier.ProgramIsdData))
 			{
-				string voicePrompt = this.serverCommunicator.GetDefaultVoicePromptAsync(productID).Result;
-				VoicePromptUpdater.UpdateVoicePrompt(new VoicePromptUpdater.VoicePromptUpdateData
-				{
-					Device = this.device,
-					ProgramIsdDataPacket = packets[UsbPacketIdentifier.ProgramIsdData],
-					BinaryData = this.serverCommunicator.GetFileAsync(voicePrompt, ServerCommunicator.StorageType.VoicePrompt).Result
-				});
-				Logger.Info("Default voice prompt written");
+				WriteVoicePrompt(this.serverCommunicator.GetDefaultVoicePromptAsync(productID).Result);
 			}
+		}
+
+		/// <summary>
+		/// Writes a prompt chosen from the list when the headset itself is connected and takes
+		/// voice prompts, and posts the transfer.
+		/// </summary>
+		private void WriteChosenVoicePrompt(VoicePrompt chosen)
+		{
+			if (!InDeviceMode() || !UsbPacketInstances.GetPacketsForDevice(this.identity.ProductID).ContainsKey(UsbPacketIdentifier.ProgramIsdData))
+			{
+				return;
+			}
+
+			if (WriteVoicePrompt(chosen.StoragePath))
+			{
+				var details = UserDetails();
+				details[DBEnums.TrackingDataID.HeadsetProductID] = this.identity.ProductID.ToString();
+				details[DBEnums.TrackingDataID.PresetName] = chosen.DisplayName;
+				Post(DBEnums.TrackingEventID.PresetTransfer, details);
+			}
+		}
+
+		private bool WriteVoicePrompt(string storagePath)
+		{
+			bool success = VoicePromptUpdater.UpdateVoicePrompt(new VoicePromptUpdater.VoicePromptUpdateData
+			{
+				Device = this.device,
+				ProgramIsdDataPacket = UsbPacketInstances.GetPacketsForDevice(this.identity.ProductID)[UsbPacketIdentifier.ProgramIsdData],
+				BinaryData = this.serverCommunicator.GetFileAsync(storagePath, ServerCommunicator.StorageType.VoicePrompt).Result
+			});
+			Logger.Info("Voice prompt {0} {1}", storagePath, success ? "written" : "failed");
+			return success;
+		}
+
+		private bool InDeviceMode()
+		{
+			return this.device != null && this.identity != null && this.device.ProductID == this.identity.ProductID;
 		}
 
 		private static bool IsOlder(Common.Models.Version version, Common.Models.Version latest)

@@ -46,8 +46,6 @@ namespace Stubs
 		public int PresetNumber { get; private set; }
 		public int PresetType { get; private set; }
 		public List<byte> VoicePrompt { get; private set; }
-		public bool PoweredUp { get; private set; }
-		public int ResetCount { get; private set; }
 
 		// bootloader mode
 		public byte BytesPerPacket { get; set; }
@@ -147,13 +145,6 @@ namespace Stubs
 					return null;
 				case 0x03: // ResetToBootloader
 					InBootloader = true;
-					return null;
-				case 0x92: // PowerUp
-					PoweredUp = true;
-					return null;
-				case 0x26: // ResetUnit
-					ResetCount++;
-					voicePromptOpen = false;
 					return null;
 				default:
 					throw new InvalidOperationException(string.Format("Unknown device command 0x{0:x2}", report[1]));

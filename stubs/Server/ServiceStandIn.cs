@@ -171,11 +171,7 @@ namespace Stubs
 				lock (locker)
 				{
 					string newest = NewestInstaller(installers.Keys);
-					if (newest == null)
-					{
-						return Results.NotFound();
-					}
-					System.Version version = InstallerVersion(newest);
+					System.Version version = newest == null ? new System.Version(0, 0) : InstallerVersion(newest);
 					return Results.Json(new Common.Models.Version { MajorVersion = version.Major, MinorVersion = version.Minor, ReleaseVersion = Math.Max(version.Build, 0) });
 				}
 			});
