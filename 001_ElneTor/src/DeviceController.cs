@@ -350,7 +350,7 @@ namespace ElneTor
 
 			if (this.identity.DeviceCapabilities.HasFlag(DeviceCapability.SupportsCustomVoicePrompts) && packets.ContainsKey(UsbPacketIdentifier.ProgramIsdData))
 			{
-				WriteVoicePrompt(this.serverCommunicator.GetDefaultVoicePromptAsync(productID).Result);
+				WriteVoicePrompt(packets, this.serverCommunicator.GetDefaultVoicePromptAsync(productID).Result);
 			}
 		}
 
@@ -360,12 +360,13 @@ namespace ElneTor
 		/// </summary>
 		private void WriteChosenVoicePrompt(VoicePrompt chosen)
 		{
-			if (!InDeviceMode() || !UsbPacketInstances.GetPacketsForDevice(this.identity.ProductID).ContainsKey(UsbPacketIdentifier.ProgramIsdData))
+			if (!InDeviceMode())
 			{
 				return;
 			}
 
-			if (WriteVoicePrompt(chosen.StoragePath))
+			var packets = UsbPacketInstances.GetPacketsForDevice(this.identity.ProductID);
+			if (packets.ContainsKey(UsbPacketIdentifier.ProgramIsdData) && WriteVoicePrompt(packets, chosen.StoragePath))
 			{
 				var details = UserDetails();
 				details[DBEnums.TrackingDataID.HeadsetProductID] = this.identity.ProductID.ToString();
@@ -374,12 +375,12 @@ namespace ElneTor
 			}
 		}
 
-		private bool WriteVoicePrompt(string storagePath)
+		private bool WriteVoicePrompt(Dictionary<UsbPacketIdentifier, UsbPacket> packets, string storagePath)
 		{
 			bool success = VoicePromptUpdater.UpdateVoicePrompt(new VoicePromptUpdater.VoicePromptUpdateData
 			{
 				Device = this.device,
-				ProgramIsdDataPacket = UsbPacketInstances.GetPacketsForDevice(this.identity.ProductID)[UsbPacketIdentifier.ProgramIsdData],
+				ProgramIsdDataPacket = packets[UsbPacketIdentifier.ProgramIsdData],
 				BinaryData = this.serverCommunicator.GetFileAsync(storagePath, ServerCommunicator.StorageType.VoicePrompt).Result
 			});
 			Logger.Info("Voice prompt {0} {1}", storagePath, success ? "written" : "failed");
