@@ -90,6 +90,18 @@ namespace Tests
 		}
 
 		[Fact]
+		public void FirmwareUpdateMapsHexByteAddressesToTwoBytesPerAddress()
+		{
+			var headset = new Headset((int)BootloaderID.PX51) { InBootloader = true, DeviceFamily = 2 };
+			headset.AddRegion(1, ProgramAddress / 2, ProgramSize / 2);
+			// the upper byte of each 16-bit instruction word is 0
+			byte[] data = ProgramData().Select((b, i) => i % 4 == 3 ? (byte)0 : b).ToArray();
+
+			Assert.True(UpdateFirmware(headset, HexText(data)));
+			Assert.Equal(data, headset.Regions[0].Data);
+		}
+
+		[Fact]
 		public void FirmwareUpdateRejectsBadInput()
 		{
 			string[] lines = HexText(ProgramData()).Split('\n');
@@ -115,6 +127,13 @@ namespace Tests
 			Assert.True(EEPromUpdater.UpdateEEProm(EEPromUpdate(headset.CreateDevice(), image)));
 			Assert.Equal(image.Skip(64), headset.EEProm.Skip(64).Take(image.Length - 64));
 			Assert.All(headset.EEProm.Take(64), b => Assert.Equal(0, b));
+
+			// a short last chunk is written and verified, and what follows it is left alone
+			var shortLast = new Headset((int)ProductID.PX51);
+			Array.Fill(shortLast.EEProm, (byte)0xFF);
+			byte[] odd = image.Take(64 + 100).ToArray();
+			Assert.True(EEPromUpdater.UpdateEEProm(EEPromUpdate(shortLast.CreateDevice(), odd)));
+			Assert.Equal(odd.Skip(64).Concat(Enumerable.Repeat((byte)0xFF, 28)), shortLast.EEProm.Skip(64).Take(128));
 		}
 
 		[Fact]
@@ -137,17 +156,21 @@ namespace Tests
 			UsbDevice device = headset.CreateDevice();
 			var packets = UsbPacketInstances.GetPacketsForDevice(device.ProductID);
 			byte[] preset = Enumerable.Range(0, 128).Select(i => (byte)(i + 5)).ToArray();
-
-			Assert.True(PresetOverwriter.OverwritePreset(new PresetOverwriter.PresetOverwriteData
+			Func<byte[], int, bool> overwrite = (data, address) => PresetOverwriter.OverwritePreset(new PresetOverwriter.PresetOverwriteData
 			{
 				Device = device,
 				EEPromCommandPacket = packets[UsbPacketIdentifier.WriteEEPromCommand],
 				EEPromWriteDataPacket = packets[UsbPacketIdentifier.WriteEEPromData],
 				EEPromReadDataPacket = packets[UsbPacketIdentifier.ReadEEPromData],
-				BinaryData = preset,
-				StartEEPromAddress = 0x8000
-			}));
+				BinaryData = data,
+				StartEEPromAddress = address
+			});
+
+			Assert.True(overwrite(preset, 0x8000));
 			Assert.Equal(preset, headset.EEProm.Skip(0x8000).Take(preset.Length));
+			// a preset that ends in a short chunk
+			Assert.True(overwrite(preset.Take(100).ToArray(), 0x9000));
+			Assert.Equal(preset.Take(100), headset.EEProm.Skip(0x9000).Take(100));
 
 			Assert.True(PresetOverwriter.ChangePreset(new PresetOverwriter.PresetChangeData
 			{

@@ -66,13 +66,14 @@ namespace RalriVel
                 // The address is split big-endian into two command bytes; eepromAddr is 16-bit, so
                 // images beyond 65535 bytes wrap it.
                 byte lsb = (byte)eepromAddr;
-                UsbCommunicator.DoCommunication(updateData.Device, updateData.EEPromCommandPacket, msb, lsb, maxPacketLength);
+                // The last chunk may be shorter; the command gives its length, and the rest of the
+                // report is zero.
+                byte chunkLength = (byte)Math.Min(maxPacketLength, updateData.BinaryData.Length - eepromAddr);
+                UsbCommunicator.DoCommunication(updateData.Device, updateData.EEPromCommandPacket, msb, lsb, chunkLength);
 
                 // write eeprom data
                 byte[] data = new byte[maxPacketLength];
-                // Copies a full chunk even on the last pass, so BlockCopy throws if BinaryData
-                // length minus 64 is not a multiple of maxPacketLength.
-                Buffer.BlockCopy(updateData.BinaryData, eepromAddr, data, 0, maxPacketLength);
+                Buffer.BlockCopy(updateData.BinaryData, eepromAddr, data, 0, chunkLength);
                 UsbCommunicator.DoCommunication(updateData.Device, updateData.EEPromWriteDataPacket, data);
 
                 eepromAddr += maxPacketLength;
@@ -110,10 +111,10 @@ namespace RalriVel
 
                 byte[] readDataArr = UsbCommunicator.DoCommunication(updateData.Device, updateData.EEPromReadDataPacket, msb, lsb, maxPacketLength);
 
-                // On the last chunk Take may yield fewer bytes than were read, and SequenceEqual
-                // then reports a mismatch.
+                // On the last chunk Take may yield fewer bytes than were read, and only that many
+                // read bytes are compared.
                 var expectedDataArr = updateData.BinaryData.Skip(eepromAddr).Take(maxPacketLength);
-                var isSame = expectedDataArr.SequenceEqual(readDataArr);
+                var isSame = expectedDataArr.SequenceEqual(readDataArr.Take(expectedDataArr.Count()));
 
                 if (!isSame)
                 {

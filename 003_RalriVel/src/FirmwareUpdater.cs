@@ -66,19 +66,6 @@ namespace RalriVel
         {
             byte[] queryResponseData = UsbCommunicator.DoCommunication( updateData.Device, updateData.QueryDevicePacket);
 
-            List<MemoryRegion> memoryRegions = new List<MemoryRegion>();
-
-            // skip first four bytes
-            for ( int i = 4; i < queryResponseData.Length; i += MemoryRegion.MemoryRegionSize )
-            {
-                MemoryRegion memoryRegion = new MemoryRegion( queryResponseData, i );
-
-                if ( memoryRegion.Type == MemoryRegionType.End )
-                    break;
-
-                memoryRegions.Add( memoryRegion );
-            }
-
             // determine number of bytes per address field
             DeviceFamily deviceFamily = (DeviceFamily)queryResponseData[3];
 
@@ -100,6 +87,19 @@ namespace RalriVel
 
             bytesPerPacket = queryResponseData[2];
 
+            List<MemoryRegion> memoryRegions = new List<MemoryRegion>();
+
+            // skip first four bytes
+            for ( int i = 4; i < queryResponseData.Length; i += MemoryRegion.MemoryRegionSize )
+            {
+                MemoryRegion memoryRegion = new MemoryRegion( queryResponseData, i, bytesPerAddress );
+
+                if ( memoryRegion.Type == MemoryRegionType.End )
+                    break;
+
+                memoryRegions.Add( memoryRegion );
+            }
+
             return memoryRegions;
         }
 
@@ -112,7 +112,7 @@ namespace RalriVel
             // find total first
             uint totalSize = 0;
             foreach ( var memReg in memoryRegions )
-                totalSize += memReg.Size;
+                totalSize += memReg.Size * (uint)bytesPerAddress;
 
             HexFile hexFile = new HexFile( updateData.BinaryData );
             uint bytesCopied = 0;
@@ -141,11 +141,11 @@ namespace RalriVel
 
                         foreach ( var memoryRegion in memoryRegions )
                         {
-                            // Region span is Size times bytesPerAddress, so on 2-byte-per-address
-                            // families a region covers twice its address count in hex bytes.
-                            if ( absoluteAddress >= memoryRegion.Address && ( absoluteAddress + record.Data.Length - 1 ) < ( memoryRegion.Address + memoryRegion.Size * bytesPerAddress ) )
+                            // Hex addresses count bytes, so on 2-byte-per-address families a region
+                            // starts at twice its address and covers twice its address count.
+                            if ( absoluteAddress >= memoryRegion.Address * bytesPerAddress && ( absoluteAddress + record.Data.Length - 1 ) < ( ( memoryRegion.Address + memoryRegion.Size ) * bytesPerAddress ) )
                             {
-                                Array.Copy( record.Data, 0, memoryRegion.Data, absoluteAddress - memoryRegion.Address, record.Data.Length );
+                                Array.Copy( record.Data, 0, memoryRegion.Data, absoluteAddress - memoryRegion.Address * bytesPerAddress, record.Data.Length );
 
                                 bytesCopied += (uint)record.Data.Length;
                             }

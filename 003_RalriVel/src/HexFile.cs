@@ -40,10 +40,10 @@ namespace RalriVel
             using ( var sr = new StreamReader( ms ) )
             {
                 var fileContents = sr.ReadToEnd().Replace( "\r", string.Empty );
-                string[] lines = fileContents.Split( '\n' );
-                // The last split element is skipped, which drops the empty string after a trailing
-                // newline but also a final line without one.
-                for ( int i = 0; i < lines.Length - 1; ++i )
+                // Empty lines, such as the one after a trailing newline, are dropped; a final line
+                // without a newline is kept.
+                string[] lines = fileContents.Split( new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries );
+                for ( int i = 0; i < lines.Length; ++i )
                 {
                     string line = lines[i];
                     HexRecord hexRecord = HexRecord.Create( line );

@@ -55,13 +55,14 @@ namespace RalriVel
                     // setup eeprom command
                     byte msb = (byte)(eepromAddr >> 8);
                     byte lsb = (byte)eepromAddr;
-                    UsbCommunicator.DoCommunication(overwriteData.Device, overwriteData.EEPromCommandPacket, msb, lsb, maxPacketLength);
+                    // The last chunk may be shorter; the command gives its length, and the rest of
+                    // the report is zero.
+                    byte chunkLength = (byte)Math.Min(maxPacketLength, overwriteData.BinaryData.Length - bytesWritten);
+                    UsbCommunicator.DoCommunication(overwriteData.Device, overwriteData.EEPromCommandPacket, msb, lsb, chunkLength);
 
                     // write eeprom data
                     byte[] data = new byte[maxPacketLength];
-                    // Copies a full chunk each time, so BinaryData length must be a multiple of
-                    // maxPacketLength or BlockCopy throws.
-                    Buffer.BlockCopy(overwriteData.BinaryData, bytesWritten, data, 0, maxPacketLength);
+                    Buffer.BlockCopy(overwriteData.BinaryData, bytesWritten, data, 0, chunkLength);
 
                     UsbCommunicator.DoCommunication(overwriteData.Device, overwriteData.EEPromWriteDataPacket, data);
 
@@ -82,10 +83,10 @@ namespace RalriVel
 
                     byte[] readDataArr = UsbCommunicator.DoCommunication(overwriteData.Device, overwriteData.EEPromReadDataPacket, msb, lsb, maxPacketLength);
 
-                    // A short final chunk makes Take yield fewer bytes than read, which counts as
-                    // a mismatch.
+                    // A short final chunk makes Take yield fewer bytes than read, and only that
+                    // many read bytes are compared.
                     var expectedDataArr = overwriteData.BinaryData.Skip(bytesRead).Take(maxPacketLength);
-                    var isSame = expectedDataArr.SequenceEqual(readDataArr);
+                    var isSame = expectedDataArr.SequenceEqual(readDataArr.Take(expectedDataArr.Count()));
                     if (!isSame)
                     {
                         bSuccess = false;

@@ -128,8 +128,9 @@ namespace RalriVel
                 lock (Locker)
                 {
                     DoingCommunication.Remove(device);
-                    // Pulse wakes one waiter, which rechecks whether its own device is now free.
-                    System.Threading.Monitor.Pulse(Locker);
+                    // PulseAll wakes every waiter, and each rechecks whether its own device is now
+                    // free.
+                    System.Threading.Monitor.PulseAll(Locker);
                 }
             }
 

@@ -52,9 +52,12 @@ namespace Stubs
 		public byte DeviceFamily { get; set; }
 		public List<MemoryRegion> Regions { get; private set; }
 
+		// family 2 holds two bytes at each address; set DeviceFamily before adding regions
+		private uint BytesPerAddress { get { return DeviceFamily == 2 ? 2u : 1u; } }
+
 		public void AddRegion(byte type, uint address, uint size)
 		{
-			var region = new MemoryRegion { Type = type, Address = address, Size = size, Data = new byte[size] };
+			var region = new MemoryRegion { Type = type, Address = address, Size = size, Data = new byte[size * BytesPerAddress] };
 			Fill(region.Data, 0xFF);
 			Regions.Add(region);
 		}
@@ -181,16 +184,14 @@ namespace Stubs
 				case 0x05: // ProgramDevice: the data ends at the report's end
 					for (int j = 0; j < count; j++)
 					{
-						MemoryRegion region = RegionAt(address + (uint)j);
-						region.Data[address + j - region.Address] = report[ReportLength - count + j];
+						ProgramByte(address, j) = report[ReportLength - count + j];
 					}
 					return null;
 				case 0x07: // ReadProgramData: 0x00, 0x07, the address, the count, the data ending at the report's end
 					Array.Copy(report, 2, answer, 2, 5);
 					for (int j = 0; j < count; j++)
 					{
-						MemoryRegion region = RegionAt(address + (uint)j);
-						answer[ReportLength - count + j] = region.Data[address + j - region.Address];
+						answer[ReportLength - count + j] = ProgramByte(address, j);
 					}
 					return answer;
 				case 0x06: // ProgramComplete
@@ -204,9 +205,14 @@ namespace Stubs
 			}
 		}
 
-		private MemoryRegion RegionAt(uint address)
+		/// <summary>
+		/// The byte j bytes on from an address's first byte.
+		/// </summary>
+		private ref byte ProgramByte(uint address, int j)
 		{
-			return Regions.First(r => address >= r.Address && address < r.Address + r.Size);
+			uint at = address * BytesPerAddress + (uint)j;
+			MemoryRegion region = Regions.First(r => at / BytesPerAddress >= r.Address && at / BytesPerAddress < r.Address + r.Size);
+			return ref region.Data[at - region.Address * BytesPerAddress];
 		}
 
 		private static void Fill(byte[] data, byte value)
