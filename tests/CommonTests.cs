@@ -31,6 +31,7 @@ namespace Tests
 				Logger.Info("info {0}", "{braces}");
 				Logger.Warning("warning {0}", "{braces}");
 				Logger.Error("error {0}", "{braces}");
+				Logger.Info("escaped {{0}} and {0}", new Uri("http://x/{y}"));
 			}
 			finally
 			{
@@ -40,6 +41,7 @@ namespace Tests
 			Assert.Contains(messages, m => m.Contains("[Info]: info {braces}"));
 			Assert.Contains(messages, m => m.Contains("[Warning]: warning {braces}"));
 			Assert.Contains(messages, m => m.Contains("[Error]: error {braces}"));
+			Assert.Contains(messages, m => m.Contains("[Info]: escaped {0} and http://x/{y}"));
 		}
 
 		[Fact]

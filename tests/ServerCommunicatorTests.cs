@@ -1,5 +1,7 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -23,9 +25,19 @@ namespace Tests
 	{
 		private readonly WebApplication app;
 
+		/// <summary>
+		/// The URL of every request the stand-in was sent.
+		/// </summary>
+		public readonly ConcurrentQueue<string> Urls = new ConcurrentQueue<string>();
+
 		public ServiceFixture()
 		{
 			app = ServiceStandIn.Create(new[] { "--urls", "http://127.0.0.1:0" });
+			app.Use((context, next) =>
+			{
+				Urls.Enqueue(context.Request.Path + context.Request.QueryString);
+				return next();
+			});
 			app.StartAsync().GetAwaiter().GetResult();
 			string address = app.Services.GetRequiredService<IServer>().Features.Get<IServerAddressesFeature>().Addresses.First();
 			Environment.SetEnvironmentVariable(ServerCommunicator.ServerAddressVariable, address + "/api/");
@@ -40,6 +52,12 @@ namespace Tests
 	public class ServerCommunicatorTests : IClassFixture<ServiceFixture>
 	{
 		private readonly ServerCommunicator server = new ServerCommunicator();
+		private readonly ServiceFixture service;
+
+		public ServerCommunicatorTests(ServiceFixture service)
+		{
+			this.service = service;
+		}
 
 		static string TempFile(string name, byte[] bytes)
 		{
@@ -107,6 +125,7 @@ namespace Tests
 			Assert.False(await server.GetUserExistsAsync("b@example.com"));
 			Assert.True(await server.GetIsLoginValid("a@example.com", "pass word&1"));
 			Assert.False(await server.GetIsLoginValid("a@example.com", "other"));
+			Assert.DoesNotContain(service.Urls, url => url.Contains("word") || url.Contains("other"));
 		}
 
 		[Fact]
@@ -124,6 +143,8 @@ namespace Tests
 		[Fact]
 		public async Task TrackingReportListsTheEventsOfItsTypeAndPlatform()
 		{
+			// the dates are sent the same way whatever the culture
+			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
 			DateTime start = DateTime.Now.AddMinutes(-1);
 			await server.PostTrackingDataAsync(DBEnums.TrackingEventID.Headset, new Dictionary<DBEnums.TrackingDataID, string>
 			{

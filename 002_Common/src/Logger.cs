@@ -15,8 +15,8 @@ namespace Common
 		}
 
 		/// <summary>
-		/// Doubles braces in string arguments. Info, Warning and Error format twice, and the second
-		/// pass turns "{{" back into "{". Without this, a brace in an argument would throw
+		/// Doubles braces in the formatted message. Info, Warning and Error format twice, and the
+		/// second pass turns "{{" back into "{". Without this, a brace in the message would throw
 		/// FormatException.
 		/// </summary>
 		private static string FixForStringFormat(string inputString)
@@ -83,19 +83,10 @@ namespace Common
 				return;
 			}
 
-			// Rewrites the caller's args array in place when one is passed explicitly.
-			for (var i = 0; i < args.Length; i++)
-			{
-				if (args[i] is string)
-				{
-					args[i] = FixForStringFormat(args[i] as string);
-				}
-			}
-
 			// Prefixes the current-culture general date/time and level, and ends the line with a
 			// newline. The result is then formatted again with no arguments, which only unescapes
-			// doubled braces.
-			var messageString = string.Format("{0} [Info]: {1}{2}", DateTime.Now.ToString("G"), string.Format(format, args), Environment.NewLine);
+			// the braces that FixForStringFormat doubled.
+			var messageString = string.Format("{0} [Info]: {1}{2}", DateTime.Now.ToString("G"), FixForStringFormat(string.Format(format, args)), Environment.NewLine);
 			Info_Undecorated(messageString);
 		}
 
@@ -123,15 +114,7 @@ namespace Common
 				return;
 			}
 
-			for (var i = 0; i < args.Length; i++)
-			{
-				if (args[i] is string)
-				{
-					args[i] = FixForStringFormat(args[i] as string);
-				}
-			}
-
-			var messageString = string.Format("{0} [Error]: {1}{2}", DateTime.Now.ToString("G"), string.Format(format, args), Environment.NewLine);
+			var messageString = string.Format("{0} [Error]: {1}{2}", DateTime.Now.ToString("G"), FixForStringFormat(string.Format(format, args)), Environment.NewLine);
 			Error_Undecorated(messageString);
 		}
 
@@ -159,15 +142,7 @@ namespace Common
 				return;
 			}
 
-			for (var i = 0; i < args.Length; i++)
-			{
-				if (args[i] is string)
-				{
-					args[i] = FixForStringFormat(args[i] as string);
-				}
-			}
-
-			var messageString = string.Format("{0} [Warning]: {1}{2}", DateTime.Now.ToString("G"), string.Format(format, args), Environment.NewLine);
+			var messageString = string.Format("{0} [Warning]: {1}{2}", DateTime.Now.ToString("G"), FixForStringFormat(string.Format(format, args)), Environment.NewLine);
 			Warning_Undecorated(messageString);
 		}
 	}

@@ -7,6 +7,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using System.IO;
 using System.Runtime.CompilerServices;
+using System.Globalization;
+using System.Text;
 using Common.Models;
 
 namespace Common
@@ -472,9 +474,12 @@ namespace Common
             {
                 Logger.Info("Begin get login validation");
 
-                string path = String.Format("{0}?emailAddress={1}&unencryptedPassword={2}", UserDetails_String, Uri.EscapeDataString(emailAddress), Uri.EscapeDataString(unencryptedPassword));
+                string path = String.Format("{0}?emailAddress={1}", UserDetails_String, Uri.EscapeDataString(emailAddress));
 
-                HttpResponseMessage response = await client.GetAsync(path);
+                // the credentials go in the Authorization header, not in the logged URL
+                HttpRequestMessage request = new HttpRequestMessage(HttpMethod.Get, path);
+                request.Headers.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(emailAddress + ":" + unencryptedPassword)));
+                HttpResponseMessage response = await client.SendAsync(request);
                 response.EnsureSuccessStatusCode();
 
                 Logger.Info("End get login validation");
@@ -498,7 +503,7 @@ namespace Common
             {
                 Logger.Info("Begin get tracking report {0} ({1} - {2})", reportType, startDate, endDate);
 
-                string path = String.Format("{0}?reportType={1}&startDate={2}&endDate={3}", Tracking_String, reportType, startDate, endDate);
+                string path = String.Format("{0}?reportType={1}&startDate={2}&endDate={3}", Tracking_String, reportType, Uri.EscapeDataString(startDate.ToString(CultureInfo.InvariantCulture)), Uri.EscapeDataString(endDate.ToString(CultureInfo.InvariantCulture)));
 
                 HttpResponseMessage response = await client.GetAsync(path);
                 response.EnsureSuccessStatusCode();
@@ -536,7 +541,7 @@ namespace Common
 
                 using (HttpRequestMessage request = new HttpRequestMessage())
                 using (MultipartFormDataContent multipartContent = new MultipartFormDataContent())
-                using (FileStream stream = new FileStream(filePath, FileMode.Open))
+                using (FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
                 {
                     string fileName = Path.GetFileName(filePath);
 
@@ -570,7 +575,7 @@ namespace Common
 
                 using (HttpRequestMessage request = new HttpRequestMessage())
                 using (MultipartFormDataContent multipartContent = new MultipartFormDataContent())
-                using (FileStream stream = new FileStream(filePath, FileMode.Open))
+                using (FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
                 {
                     string fileName = Path.GetFileName(filePath);
 
@@ -604,9 +609,10 @@ namespace Common
             {
                 Logger.Info("Begin put user details");
 
-                string path = String.Format("{0}?emailAddress={1}&password={2}", UserDetails_String, Uri.EscapeDataString(emailAddress), Uri.EscapeDataString(password));
+                string path = String.Format("{0}?emailAddress={1}", UserDetails_String, Uri.EscapeDataString(emailAddress));
 
-                HttpResponseMessage response = await client.PutAsync(path, null);
+                // the password goes in the form body, not in the logged URL
+                HttpResponseMessage response = await client.PutAsync(path, new FormUrlEncodedContent(new Dictionary<string, string> { { "password", password } }));
 
                 Logger.Info("End put user details");
 

@@ -3,8 +3,11 @@
 // device table comes from devices.json beside it. Every body it returns is JSON.
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Net.Http.Headers;
+using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
@@ -195,17 +198,25 @@ namespace Stubs
 				return device == null ? Results.NotFound() : Results.Json(device.Firmware);
 			});
 
-			api.MapPut("/UserDetails", (string emailAddress, string password) =>
+			// the password comes in the form body
+			api.MapPut("/UserDetails", async (HttpRequest request, string emailAddress) =>
 			{
+				string password = (await request.ReadFormAsync())["password"];
 				lock (locker)
 				{
 					return Results.Json(users.TryAdd(emailAddress, password));
 				}
 			});
 
+			// a login check carries "emailAddress:password" in a Basic Authorization header
 			api.MapGet("/UserDetails", (HttpRequest request, string emailAddress) =>
 			{
-				string password = request.Query["unencryptedPassword"];
+				string password = null;
+				AuthenticationHeaderValue authorization;
+				if (AuthenticationHeaderValue.TryParse(request.Headers.Authorization, out authorization))
+				{
+					password = Encoding.UTF8.GetString(Convert.FromBase64String(authorization.Parameter)).Split(':', 2)[1];
+				}
 				lock (locker)
 				{
 					string kept;
@@ -243,8 +254,8 @@ namespace Stubs
 			api.MapGet("/Tracking", (HttpRequest request) =>
 			{
 				var reportType = Enum.Parse<ServerCommunicator.ReportType>(request.Query["reportType"]);
-				DateTime startDate = DateTime.Parse(request.Query["startDate"]);
-				DateTime endDate = DateTime.Parse(request.Query["endDate"]);
+				DateTime startDate = DateTime.Parse(request.Query["startDate"], CultureInfo.InvariantCulture);
+				DateTime endDate = DateTime.Parse(request.Query["endDate"], CultureInfo.InvariantCulture);
 
 				// the users' and headsets' reports are per platform, such as "WindowsUsers"
 				string name = reportType.ToString();

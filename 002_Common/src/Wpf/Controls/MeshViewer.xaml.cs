@@ -18,8 +18,9 @@ namespace Common.Wpf.Controls
 		{
 			InitializeComponent();
 			DataContextChanged += MeshViewer_DataContextChanged;
-			// Focus lets the Grid receive the WASD key events.
-			Viewport.Focus();
+			// Focus, given once the control is in a visual tree, lets the Grid receive the WASD key
+			// events.
+			Loaded += (sender, e) => Viewport.Focus();
 		}
 
 		/// <summary>

@@ -50,7 +50,9 @@ namespace Common.Wpf.Controls
 		bool translateBack                                   = false;
 		bool translateForward                                = false;
 
-		// 3D transform state
+		// 3D transform state; stateLock guards it and the mouse points, which the UI thread and
+		// both loops share
+		readonly object stateLock                            = new object();
 		Point lastMousePoint                                 = InvalidPoint;
 		Point currentMousePoint                              = InvalidPoint;
 		Quaternion currentOrientation                        = Quaternion.Identity;
@@ -192,32 +194,35 @@ namespace Common.Wpf.Controls
 				movedLastFrame = true;
 			}
 
-			// compute our rotation when the mouse has moved
-			if (lastMousePoint != InvalidPoint)
+			lock (stateLock)
 			{
-				var mouseDelta = currentMousePoint - lastMousePoint;
-
-				// user has moved left/right the mouse
-				if (mouseDelta.X != 0)
+				// compute our rotation when the mouse has moved
+				if (lastMousePoint != InvalidPoint)
 				{
-					// A 54-pixel move right gives 54 × 360 / 1080 = 18 degrees of yaw.
-					double rotationYaw = ((360 * mouseDelta.X) / PixelsForFullRotation);
-					rotation.X = rotationYaw;
-					hasUserDoneRotation = true;
-					movedLastFrame = true;
-				}
+					var mouseDelta = currentMousePoint - lastMousePoint;
 
-				// user has moved up/down with the mouse
-				if (mouseDelta.Y != 0)
-				{
-					double rotationPitch = ((360 * mouseDelta.Y) / PixelsForFullRotation);
-					rotation.Y = rotationPitch;
-					hasUserDoneRotation = true;
-					movedLastFrame = true;
+					// user has moved left/right the mouse
+					if (mouseDelta.X != 0)
+					{
+						// A 54-pixel move right gives 54 × 360 / 1080 = 18 degrees of yaw.
+						double rotationYaw = ((360 * mouseDelta.X) / PixelsForFullRotation);
+						rotation.X = rotationYaw;
+						hasUserDoneRotation = true;
+						movedLastFrame = true;
+					}
+
+					// user has moved up/down with the mouse
+					if (mouseDelta.Y != 0)
+					{
+						double rotationPitch = ((360 * mouseDelta.Y) / PixelsForFullRotation);
+						rotation.Y = rotationPitch;
+						hasUserDoneRotation = true;
+						movedLastFrame = true;
+					}
 				}
+				// Updated every frame, so each frame uses only the movement since the previous frame.
+				lastMousePoint = currentMousePoint;
 			}
-			// Updated every frame, so each frame uses only the movement since the previous frame.
-			lastMousePoint = currentMousePoint;
 
 			// only transform object if it has moved
 			if (movedLastFrame)
@@ -241,30 +246,33 @@ namespace Common.Wpf.Controls
 		/// </summary>
 		private void TransformObject(double translationX, double translationZ, double rotationYaw, double rotationPitch)
 		{
-			// create quaternions representing the orientation change
-			Quaternion yaw = new Quaternion(new Vector3D(0, 1, 0), rotationYaw);
-			Quaternion pitch = new Quaternion(new Vector3D(1, 0, 0), rotationPitch);
-
-			// apply the orientation change
-			currentOrientation = yaw * currentOrientation;
-			currentOrientation = pitch * currentOrientation;
-
-			// move the object
-			currentPosition.X += translationX;
-			currentPosition.Z += translationZ;
-
-			// calculate the new transform matrix
-			Matrix3D rotationMatrix = new RotateTransform3D(new QuaternionRotation3D(currentOrientation)).Value;
-			Matrix3D translationMatrix = new TranslateTransform3D(currentPosition.X, 0, currentPosition.Z).Value;
-			// WPF matrices act on row vectors, so the model rotates about its origin first and is
-			// then moved to currentPosition.
-			Matrix3D result = rotationMatrix * translationMatrix;
-
-			// dispatch the matrix transform to the UI thread
-			Camera.Dispatcher.BeginInvoke(new Action(() =>
+			lock (stateLock)
 			{
-				ObjectsTransform = new MatrixTransform3D(result);
-			}));
+				// create quaternions representing the orientation change
+				Quaternion yaw = new Quaternion(new Vector3D(0, 1, 0), rotationYaw);
+				Quaternion pitch = new Quaternion(new Vector3D(1, 0, 0), rotationPitch);
+
+				// apply the orientation change
+				currentOrientation = yaw * currentOrientation;
+				currentOrientation = pitch * currentOrientation;
+
+				// move the object
+				currentPosition.X += translationX;
+				currentPosition.Z += translationZ;
+
+				// calculate the new transform matrix
+				Matrix3D rotationMatrix = new RotateTransform3D(new QuaternionRotation3D(currentOrientation)).Value;
+				Matrix3D translationMatrix = new TranslateTransform3D(currentPosition.X, 0, currentPosition.Z).Value;
+				// WPF matrices act on row vectors, so the model rotates about its origin first and is
+				// then moved to currentPosition.
+				Matrix3D result = rotationMatrix * translationMatrix;
+
+				// dispatch the matrix transform to the UI thread
+				Camera.Dispatcher.BeginInvoke(new Action(() =>
+				{
+					ObjectsTransform = new MatrixTransform3D(result);
+				}));
+			}
 		}
 
 		public void OnKeyDown(Key key)
@@ -329,8 +337,11 @@ namespace Common.Wpf.Controls
 			doMouseRotation = false;
 			// Resetting both points makes the next drag start fresh instead of jumping from the
 			// old position.
-			lastMousePoint = InvalidPoint;
-			currentMousePoint = InvalidPoint;
+			lock (stateLock)
+			{
+				lastMousePoint = InvalidPoint;
+				currentMousePoint = InvalidPoint;
+			}
 		}
 		#endregion
 
