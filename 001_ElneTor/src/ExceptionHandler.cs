@@ -61,13 +61,13 @@ namespace ElneTor
 			if(ex is FileLoadException)
 			{
 				FileLoadException fileLoadException = ex as FileLoadException;
-				if (fileLoadException.FileName.StartsWith("System.Core"))
+				if (fileLoadException.FileName != null && fileLoadException.FileName.StartsWith("System.Core"))
 				{
 					MissingDotNetFramework = true;
 				}
 			}
 			
-			Logger.Error(ex.ToString());
+			Logger.Error("{0}", ex);
 			// With no network the method returns before the finally block, so no dialog is shown
 			// and the process does not exit here.
 			if (!NetworkInformation.IsNetworkAvailable())

@@ -7,14 +7,18 @@ namespace ElneTor
 	{
 		public static string GetDeviceModel()
 		{
-			ManagementObjectSearcher m = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystem");
-			ManagementObjectCollection mObjectCollection = m.Get();
-
-			foreach (ManagementObject mo in mObjectCollection)
+			using (ManagementObjectSearcher m = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystem"))
+			using (ManagementObjectCollection mObjectCollection = m.Get())
 			{
-				// Only the first instance is used; an empty result falls through to an empty
-				// string.
-				return string.Format("{0} {1}", mo["manufacturer"].ToString(), mo["model"].ToString());
+				foreach (ManagementObject mo in mObjectCollection)
+				{
+					// Only the first instance is used; an empty result falls through to an empty
+					// string.
+					using (mo)
+					{
+						return string.Format("{0} {1}", mo["manufacturer"].ToString(), mo["model"].ToString());
+					}
+				}
 			}
 
 			return string.Empty;

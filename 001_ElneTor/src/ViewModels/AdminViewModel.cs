@@ -660,7 +660,7 @@ namespace ElneTor.ViewModels
                     // Validation runs per kind and stops at the first failing rule. "reason" is
                     // only used when "invalid" ends up true.
                     case ServerCommunicator.StorageType.EEProm:
-                    invalid = (Path.GetExtension(ext) != ".eeprom" && Path.GetExtension(filePath) != ".binary");
+                    invalid = (Path.GetExtension(ext) != ".eeprom" && Path.GetExtension(ext) != ".binary");
                     if (invalid)
                     {
                         reason = "File extension must be '.eeprom' or '.binary'";
@@ -668,8 +668,17 @@ namespace ElneTor.ViewModels
                     else
                     {
                         // A valid eeprom file is converted before upload, so filePath may now
-                        // point to a new temp file rather than the user's file.
-                        filePath = ConvertEEPromToBytes(filePath);
+                        // point to a new temp file rather than the user's file. Text that is not
+                        // pairs of hex digits makes the upload invalid.
+                        try
+                        {
+                            filePath = ConvertEEPromToBytes(filePath);
+                        }
+                        catch (Exception ex)
+                        {
+                            invalid = true;
+                            reason = ex.Message;
+                        }
                     }
                     break;
                 case ServerCommunicator.StorageType.Firmware:
@@ -746,12 +755,11 @@ namespace ElneTor.ViewModels
                             return;
                         }
                         // The first ID opens the query with '?', and later ones are joined with
-                        // '&'. If every entry is empty, no '?' is written and the string starts
-                        // with "&displayName=".
+                        // '&'.
                         optionalArgs.AppendFormat("{0}productID={1}", productIDIndex == 0 ? '?' : '&', productID);
                     }
-                    // The display name is appended as typed, without URL encoding.
-                    optionalArgs.AppendFormat("&displayName={0}", this.PresetDisplayName);
+                    // The display name is URL encoded; it opens the query when no ID was given.
+                    optionalArgs.AppendFormat("{0}displayName={1}", optionalArgs.Length == 0 ? '?' : '&', Uri.EscapeDataString(this.PresetDisplayName));
                     break;
                 case ServerCommunicator.StorageType.VoicePrompt:
                     // The same product-ID handling as for presets, but reading the voice prompt
@@ -767,7 +775,7 @@ namespace ElneTor.ViewModels
                         }
                         optionalArgs.AppendFormat("{0}productID={1}", productIDIndex == 0 ? '?' : '&', productID);
                     }
-                    optionalArgs.AppendFormat("&displayName={0}", this.VoicePromptDisplayName);
+                    optionalArgs.AppendFormat("{0}displayName={1}", optionalArgs.Length == 0 ? '?' : '&', Uri.EscapeDataString(this.VoicePromptDisplayName));
                     break;
             }
 
@@ -833,9 +841,9 @@ namespace ElneTor.ViewModels
         /// <returns>path to the binary file</returns>
         private static string ConvertEEPromToBytes(string eepromFile)
         {
-            // A file that is already ".binary" is returned unchanged and no copy is made. This
-            // comparison is case-sensitive.
-            if(Path.GetExtension(eepromFile) == ".binary")
+            // A file that is already ".binary", in any case, is returned unchanged and no copy is
+            // made.
+            if(Path.GetExtension(eepromFile).ToLowerInvariant() == ".binary")
             {
                 return eepromFile;
             }
@@ -844,12 +852,13 @@ namespace ElneTor.ViewModels
             // earlier file of that name. For example, "left.eeprom" becomes "%TEMP%\left.binary".
             string newPath = Path.Combine(Path.GetTempPath(), string.Format("{0}.binary", Path.GetFileNameWithoutExtension(eepromFile)));
             byte[] bytes = File.ReadAllBytes(eepromFile);
-            // Each pair of characters is read as one hex byte. For example, the text "0A1F" gives
-            // the bytes 0x0A and 0x1F. Any non-hex character, including a line break, makes
-            // Convert.ToByte throw. An odd character count makes the last Substring throw.
-            string text = Encoding.Default.GetString(bytes);
-            byte[] eepromBytes = new byte[bytes.Length / 2];
-            for (int i = 0; i < bytes.Length; i += 2)
+            // White space, such as line breaks, is dropped, then each pair of characters is read as
+            // one hex byte. For example, the text "0A1F" gives the bytes 0x0A and 0x1F. Any other
+            // non-hex character makes Convert.ToByte throw. An odd digit count makes the last
+            // Substring throw.
+            string text = new string(Encoding.Default.GetString(bytes).Where(c => !char.IsWhiteSpace(c)).ToArray());
+            byte[] eepromBytes = new byte[text.Length / 2];
+            for (int i = 0; i < text.Length; i += 2)
             {
                 eepromBytes[i / 2] = Convert.ToByte(text.Substring(i, 2), 16);
             }
@@ -933,9 +942,12 @@ namespace ElneTor.ViewModels
                     ContinueWith((param) =>
                     {
                         // Result rethrows a failed request here on the pool thread. A null result
-                        // makes the Write below throw after an existing file has already been
-                        // deleted.
+                        // leaves an existing file as it is.
                         byte[] fileData = param.Result;
+                        if (fileData == null)
+                        {
+                            return;
+                        }
 
                         // An existing local file with the same name is replaced.
                         if (File.Exists(localPath))
@@ -958,8 +970,12 @@ namespace ElneTor.ViewModels
         private void DownloadWindowsInstaller(string file)
         {
             // The name from the command parameter is only used as the local file name. The server
-            // returns the latest installer whatever name was picked. No empty-name check is made
-            // here.
+            // returns the latest installer whatever name was picked. An empty name is ignored.
+            if (string.IsNullOrEmpty(file))
+            {
+                return;
+            }
+
             string localPath = string.Empty;
             using (var dialog = new System.Windows.Forms.FolderBrowserDialog())
             {
@@ -981,6 +997,10 @@ namespace ElneTor.ViewModels
                     ContinueWith((param) =>
                     {
                         byte[] fileData = param.Result;
+                        if (fileData == null)
+                        {
+                            return;
+                        }
 
                         if (File.Exists(localPath))
                         {
