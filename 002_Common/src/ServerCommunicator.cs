@@ -541,7 +541,7 @@ namespace Common
 
                 using (HttpRequestMessage request = new HttpRequestMessage())
                 using (MultipartFormDataContent multipartContent = new MultipartFormDataContent())
-                using (FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
+                using (FileStream stream = new FileStream(filePath, FileMode.Open))
                 {
                     string fileName = Path.GetFileName(filePath);
 
@@ -575,7 +575,7 @@ namespace Common
 
                 using (HttpRequestMessage request = new HttpRequestMessage())
                 using (MultipartFormDataContent multipartContent = new MultipartFormDataContent())
-                using (FileStream stream = new FileStream(filePath, FileMode.Open, FileAccess.Read))
+                using (FileStream stream = new FileStream(filePath, FileMode.Open))
                 {
                     string fileName = Path.GetFileName(filePath);
 
