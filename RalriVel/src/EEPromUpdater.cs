@@ -58,7 +58,7 @@ namespace RalriVel
             while (eepromAddr < updateData.BinaryData.Length)
             {
                 // Example: address 512 of a 1024-byte image gives 0.5 * 0.6 = 0.3.
-                float progress = (float)eepromAddr / (float)updateData.BinaryData.Length * (1f - VerificationTimePercentage);
+                float progress = (float)eepromAddr / updateData.BinaryData.Length * (1f - VerificationTimePercentage);
                 UpdateProgress(progress, updateData.OnProgressUpdate);
 
                 // setup eeprom command
@@ -102,7 +102,7 @@ namespace RalriVel
             {
                 // Maps verification onto the last 40 percent; example: address 512 of 1024 gives
                 // 0.5 * 0.4 + 0.6 = 0.8.
-                float progress = (float)eepromAddr / (float)updateData.BinaryData.Length * VerificationTimePercentage + (1f - VerificationTimePercentage);
+                float progress = (float)eepromAddr / updateData.BinaryData.Length * VerificationTimePercentage + (1f - VerificationTimePercentage);
                 UpdateProgress(progress, updateData.OnProgressUpdate);
 
                 // setup eeprom command

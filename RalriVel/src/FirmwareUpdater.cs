@@ -299,8 +299,8 @@ namespace RalriVel
                                 // the count, then the data.
                                 List<byte> expectedData = new List<byte>()
                                 {
-                                    (byte)0x00,
-                                    (byte)0x07
+                                    0x00,
+                                    0x07
                                 };
 
                                 expectedData.AddRange( addr );
@@ -331,7 +331,7 @@ namespace RalriVel
                         packetEmpty = true;
 
                         // update progress
-                        float regionProgress = (float)( absoluteAddress - memoryRegion.Address ) / (float)memoryRegion.Size;
+                        float regionProgress = (float)( absoluteAddress - memoryRegion.Address ) / memoryRegion.Size;
                         baseProgress = startOfMemoryRegionProgress + regionProgress * memoryRegionProgressSpan;
                         UpdateProgress( baseProgress, updateData.OnProgressUpdate );
                     }

@@ -16,22 +16,22 @@ namespace RalriVel
 		private HexRecord() { }
 		public static HexRecord Create(String line)
 		{
-			var t = new HexRecord();
+			var record = new HexRecord();
 
 			if (line[0] != ':')
 				throw new Exception("Missing colon preamble");
 
-			t.Address = Convert.ToUInt32(line.Substring(3, 4), 16);
-			t.RecordLength = Convert.ToByte(line.Substring(1, 2), 16);
+			record.Address = Convert.ToUInt32(line.Substring(3, 4), 16);
+			record.RecordLength = Convert.ToByte(line.Substring(1, 2), 16);
 			var recordType = Convert.ToByte(line.Substring(7, 2), 16);
 			if (Enum.IsDefined(typeof(HexRecordType), (int)recordType))
-				t.RecordType = (HexRecordType)recordType;
+				record.RecordType = (HexRecordType)recordType;
 			else
 				throw new Exception(string.Format("Invalid hex record type: {0}", recordType));
 
 			// The checksum follows the colon, eight header chars and two chars per data byte, so
 			// length 3 puts it at index 15.
-			t.Checksum = Convert.ToByte(line.Substring(9 + (t.RecordLength * 2), 2), 16);
+			record.Checksum = Convert.ToByte(line.Substring(9 + (record.RecordLength * 2), 2), 16);
 
 			// Counts the bytes after the colon up to the checksum: ":0300300002337A1E" has 17
 			// chars, giving (17-3)/2 = 7 bytes.
@@ -44,24 +44,24 @@ namespace RalriVel
 				checksum += b;
 			// Two's complement of the low sum byte, so sum plus checksum wraps to zero.
 			checksum = (byte)(~checksum + 1);
-			if (t.Checksum != checksum)
+			if (record.Checksum != checksum)
 				throw new Exception("Missing  or invalid checksum");
 
-			t.Data = new byte[t.RecordLength];
+			record.Data = new byte[record.RecordLength];
 			// Skips the length, address and type bytes.
-			Array.Copy(bytes, 4, t.Data, 0, bytes.Length - 4);
+			Array.Copy(bytes, 4, record.Data, 0, bytes.Length - 4);
 
-			switch (t.RecordType)
+			switch (record.RecordType)
 			{
 			case HexRecordType.ExtendedSegmentAddressRecord:
-				t.ExtendedSegmentAddress = Convert.ToUInt32(line.Substring(9, 4), 16); 
+				record.ExtendedSegmentAddress = Convert.ToUInt32(line.Substring(9, 4), 16); 
 				break;
 			case HexRecordType.ExtendedLinearAddressRecord: 
-				t.ExtendedLinearAddress = Convert.ToUInt32(line.Substring(9, 4), 16);
+				record.ExtendedLinearAddress = Convert.ToUInt32(line.Substring(9, 4), 16);
 				break;
 			}
 
-			return t;
+			return record;
 		}
 
 		public static bool operator !=(HexRecord a, HexRecord b)

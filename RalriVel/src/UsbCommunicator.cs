@@ -38,9 +38,9 @@ namespace RalriVel
             int currentArgIndex = 0;
             foreach (var commandValue in packet.Command.CommandValues)
             {
-                // A template value of -1 marks a slot taken from args in order; a byte fills one
-                // offset, a byte array fills consecutive offsets.
-                if (commandValue.Value != -1)
+                // A template value of UserSuppliedCommandValue marks a slot taken from args in
+                // order; a byte fills one offset, a byte array fills consecutive offsets.
+                if (commandValue.Value != UsbPacketInstances.UserSuppliedCommandValue)
                 {
                     writeData[commandValue.Offset] = (byte)commandValue.Value;
                 }

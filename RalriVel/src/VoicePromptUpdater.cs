@@ -73,7 +73,7 @@ namespace RalriVel
 
                     // Progress is measured against the whole array. For a 131072-byte image it
                     // reaches 131054/131072, just under 1.0, before the stop row is sent.
-                    UpdateProgress((float)streamoffset / (float)updateData.BinaryData.Length, updateData.OnProgressUpdate);
+                    UpdateProgress((float)streamoffset / updateData.BinaryData.Length, updateData.OnProgressUpdate);
                 }
             }
 

@@ -278,16 +278,15 @@ namespace RalriVel.UsbPackets
 
 
         /// <summary>
-        /// Adds ChangePreset and EditCram, which only these models get. Every -1 is
-        /// UserSuppliedCommandValue.
+        /// Adds ChangePreset and EditCram, which only these models get.
         /// </summary>
         private static void HandleSpecificPackets_PX51Series(Dictionary<UsbPacketIdentifier, UsbPacket> packets)
         {
             var commandValues1 = new List<UsbPacket_Command.CommandValue>
             {
                 new UsbPacket_Command.CommandValue { Offset = 1, Value = 0x0c },
-                new UsbPacket_Command.CommandValue { Offset = 2, Value = -1 },
-                new UsbPacket_Command.CommandValue { Offset = 3, Value = -1 },
+                new UsbPacket_Command.CommandValue { Offset = 2, Value = UserSuppliedCommandValue },
+                new UsbPacket_Command.CommandValue { Offset = 3, Value = UserSuppliedCommandValue },
             };
             var command1 = new UsbPacket_Command { CommandValues = commandValues1 };
             var responseValues1 = new List<UsbPacket_Response.ResponseValue>();
@@ -299,10 +298,10 @@ namespace RalriVel.UsbPackets
             var commandValues2 = new List<UsbPacket_Command.CommandValue>
             {
                 new UsbPacket_Command.CommandValue { Offset = 1, Value = 0x07 },
-                new UsbPacket_Command.CommandValue { Offset = 2, Value = -1 },
-                new UsbPacket_Command.CommandValue { Offset = 3, Value = -1 },
-                new UsbPacket_Command.CommandValue { Offset = 4, Value = -1 },
-                new UsbPacket_Command.CommandValue { Offset = 5, Value = -1 },
+                new UsbPacket_Command.CommandValue { Offset = 2, Value = UserSuppliedCommandValue },
+                new UsbPacket_Command.CommandValue { Offset = 3, Value = UserSuppliedCommandValue },
+                new UsbPacket_Command.CommandValue { Offset = 4, Value = UserSuppliedCommandValue },
+                new UsbPacket_Command.CommandValue { Offset = 5, Value = UserSuppliedCommandValue },
             };
             var command2 = new UsbPacket_Command { CommandValues = commandValues2 };
             var responseValues2 = new List<UsbPacket_Response.ResponseValue>();
