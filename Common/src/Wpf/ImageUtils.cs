@@ -8,10 +8,10 @@ namespace Common.Wpf
 	{
 		public static System.Windows.Media.ImageSource PngByteArrayToImageSource(MemoryStream memoryStream)
 		{
-			PngBitmapDecoder b = new PngBitmapDecoder(memoryStream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
+			PngBitmapDecoder decoder = new PngBitmapDecoder(memoryStream, BitmapCreateOptions.PreservePixelFormat, BitmapCacheOption.Default);
 			// Only the first frame is returned. With the default cache option the stream may be
 			// read on demand, so keep it open while the image is in use.
-			return b.Frames[0];
+			return decoder.Frames[0];
 		}
 	}
 }

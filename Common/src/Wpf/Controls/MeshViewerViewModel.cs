@@ -8,7 +8,6 @@ using System.Windows.Threading;
 using System.Collections.ObjectModel;
 using System.Threading;
 using System.Threading.Tasks;
-using Common.Wpf.Controls;
 using Color = System.Windows.Media.Color;
 using Vector3D = System.Windows.Media.Media3D.Vector3D;
 
@@ -28,7 +27,7 @@ namespace Common.Wpf.Controls
 		/// Equals TranslationVelocity × FrameTime: 20 × 1/30 ≈ 0.667 units per frame, about 20
 		/// units/s at 30 frames per second.
 		/// </summary>
-		static readonly double TranslationAmount             = 60 * 0.03333333333333333 / 3;
+		static readonly double TranslationAmount             = TranslationVelocity * FrameTime;
 		const double InitialFieldOfView                      = 60;
 		const double InitialNearPlaneDistance                = 0.01;
 		const double InitialFarPlaneDistance                 = 100;
@@ -349,20 +348,20 @@ namespace Common.Wpf.Controls
 		private void AddEnvironmentObjects()
 		{
 			// add a point light above the mesh
-			var l = new PointLight(Colors.White, new Point3D(0, 15, 0));
-			EnvironmentObjects.Add(l);
+			var light = new PointLight(Colors.White, new Point3D(0, 15, 0));
+			EnvironmentObjects.Add(light);
 		}
 
 		private void LoadMesh(string meshFilePath)
 		{
 			// load the mesh
-			var fi = MeshLoader.LoadMesh(meshFilePath);
+			var mesh = MeshLoader.LoadMesh(meshFilePath);
 
 			// populate WPF 3D model data structure with the loaded mesh data
 			var positionCollection = new Point3DCollection();
 			var normalCollection = new Vector3DCollection();
 			var textureCollection = new PointCollection();
-			foreach (var vertex in fi.Vertices)
+			foreach (var vertex in mesh.Vertices)
 			{
 				positionCollection.Add(vertex.Position);
 				normalCollection.Add(vertex.Normal);
@@ -371,10 +370,10 @@ namespace Common.Wpf.Controls
 			}
 
 			// for each mesh part
-			for (int j = 0; j < fi.IndexBuffers.Count; j++)
+			for (int j = 0; j < mesh.IndexBuffers.Count; j++)
 			{
-				IndexBuffer indexBuffer = fi.IndexBuffers[j];
-				MaterialData materialData = fi.MaterialData[j];
+				IndexBuffer indexBuffer = mesh.IndexBuffers[j];
+				MaterialData materialData = mesh.MaterialData[j];
 
 				// create material for this object
 				DiffuseMaterial diffuseMaterial = null;
