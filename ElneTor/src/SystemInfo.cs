@@ -7,8 +7,8 @@ namespace ElneTor
 	{
 		public static string GetDeviceModel()
 		{
-			using (ManagementObjectSearcher m = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystem"))
-			using (ManagementObjectCollection mObjectCollection = m.Get())
+			using (ManagementObjectSearcher searcher = new ManagementObjectSearcher("SELECT * FROM Win32_ComputerSystem"))
+			using (ManagementObjectCollection mObjectCollection = searcher.Get())
 			{
 				foreach (ManagementObject mo in mObjectCollection)
 				{

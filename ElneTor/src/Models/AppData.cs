@@ -60,15 +60,15 @@ namespace ElneTor.Models
 			Directory.CreateDirectory(IconDirectory);
 			// Only files whose name without extension parses as an int are hashed; the number is
 			// used as the product ID.
-			foreach (string FilePath in Directory.GetFiles(IconDirectory))
+			foreach (string iconPath in Directory.GetFiles(IconDirectory))
 			{
-				string FileName = Path.GetFileNameWithoutExtension(FilePath);
+				string FileName = Path.GetFileNameWithoutExtension(iconPath);
 				int ProductID = -1;
 				if (Int32.TryParse(FileName, out ProductID))
 				{
 					// The hash is computed from the file bytes, so it matches the icon actually on
 					// disk even if the saved data disagrees.
-					this.iconHashes[ProductID] = File.ReadAllBytes(FilePath).MD5();
+					this.iconHashes[ProductID] = File.ReadAllBytes(iconPath).MD5();
 				}
 			}
 		}

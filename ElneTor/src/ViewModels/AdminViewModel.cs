@@ -652,7 +652,7 @@ namespace ElneTor.ViewModels
                 return;
             }
             // Lower-cased once so the extension checks accept ".PNG", ".Preset" and similar.
-            string ext = filePath.ToLowerInvariant();
+            string lowerCasePath = filePath.ToLowerInvariant();
             bool invalid = false;
             string reason = string.Empty;
             switch (storageType)
@@ -660,7 +660,7 @@ namespace ElneTor.ViewModels
                     // Validation runs per kind and stops at the first failing rule. "reason" is
                     // only used when "invalid" ends up true.
                     case ServerCommunicator.StorageType.EEProm:
-                    invalid = (Path.GetExtension(ext) != ".eeprom" && Path.GetExtension(ext) != ".binary");
+                    invalid = (Path.GetExtension(lowerCasePath) != ".eeprom" && Path.GetExtension(lowerCasePath) != ".binary");
                     if (invalid)
                     {
                         reason = "File extension must be '.eeprom' or '.binary'";
@@ -682,21 +682,21 @@ namespace ElneTor.ViewModels
                     }
                     break;
                 case ServerCommunicator.StorageType.Firmware:
-                    invalid = (Path.GetExtension(ext) != ".vtbhex");
+                    invalid = (Path.GetExtension(lowerCasePath) != ".vtbhex");
                     if (invalid)
                     {
                         reason = "File extension must be '.vtbhex'";
                     }
                     break;
                 case ServerCommunicator.StorageType.Icon:
-                    invalid = (Path.GetExtension(ext) != ".png");
+                    invalid = (Path.GetExtension(lowerCasePath) != ".png");
                     if (invalid)
                     {
                         reason = "File extension must be '.png'";
                     }
                     break;
                 case ServerCommunicator.StorageType.Preset:
-                    invalid = (Path.GetExtension(ext) != ".preset");
+                    invalid = (Path.GetExtension(lowerCasePath) != ".preset");
                     if (invalid)
                     {
                         reason = "File extension must be '.preset'";
@@ -713,7 +713,7 @@ namespace ElneTor.ViewModels
                     }
                     break;
                 case ServerCommunicator.StorageType.VoicePrompt:
-                    invalid = (Path.GetExtension(ext) != ".mem");
+                    invalid = (Path.GetExtension(lowerCasePath) != ".mem");
                     if (invalid)
                     {
                         reason = "File extension must be '.mem'";
